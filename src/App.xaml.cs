@@ -7,7 +7,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using PrivaDor.Auth;
 using PrivaDor.Core;
 using PrivaDor.Hotkey;
@@ -111,6 +111,8 @@ public partial class App : Application
             ToolTipText = "PrivaDor",
             Icon = CreateTrayIcon()
         };
+        // A TaskbarIcon made in code only appears once created; false: no efficiency mode.
+        _trayIcon.ForceCreate(false);
         _trayIcon.TrayLeftMouseDown += (_, _) => ToggleMenuPopup();
         _trayIcon.TrayRightMouseDown += (_, _) => ToggleMenuPopup();
 

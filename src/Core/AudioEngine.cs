@@ -193,7 +193,7 @@ public class AudioEngine : IDisposable
     
     // --- Conversion helpers ---
 
-    private static float[] ConvertToFloat32(WaveFormat format, byte[] buffer, int bytesRecorded)
+    internal static float[] ConvertToFloat32(WaveFormat format, byte[] buffer, int bytesRecorded)
     {
         if (format.Encoding == WaveFormatEncoding.IeeeFloat)
         {
@@ -238,7 +238,7 @@ public class AudioEngine : IDisposable
     /// Channels are interleaved in input; any trailing partial frame is dropped by integer
     /// division.
     /// </summary>
-    private static float[] ResampleToMono16k(float[] input, int sourceSampleRate, int sourceChannels)
+    internal static float[] ResampleToMono16k(float[] input, int sourceSampleRate, int sourceChannels)
     {
         // First convert multi-channel to mono by averaging
         int monoCount = input.Length / sourceChannels;

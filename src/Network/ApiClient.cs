@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using PrivaDor.Utilities;
 
 namespace PrivaDor.Network;
 
@@ -30,7 +31,8 @@ public class LoginRequiredException : Exception
 
 public static class ApiClient
 {
-    public static readonly string BaseUrl = "https://api.dictation-service.example";
+    /// <summary>Read at each call, so that a setting made after start counts.</summary>
+    public static string BaseUrl => AppSettings.Get("apiBaseUrl", "https://api.dictation-service.example")!;
     private static readonly HttpClient Http = new()
     {
         Timeout = TimeSpan.FromSeconds(30)

@@ -9,7 +9,7 @@ namespace PrivaDor.Utilities;
 
 public static class AutoUpdater
 {
-    private const string VersionCheckUrl = "https://updates.example/version/windows";
+    private static string VersionCheckUrl => AppSettings.Get("updateUrl", "https://updates.example/version/windows")!;
     private static readonly HttpClient Http = new();
 
     static AutoUpdater()
