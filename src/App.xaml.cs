@@ -60,6 +60,7 @@ public partial class App : Application
 
         // Start pipe server for second instance
         StartPipeServer();
+        RegisterUrlScheme();
 
         // Process any URL passed at startup
         var startArgs = Environment.GetCommandLineArgs();
@@ -410,7 +411,7 @@ public partial class App : Application
             var duration = _state.MeetingDuration;
             var subtitles = _state.MeetingSubtitles.ToList();
 
-            _state.IsMeetingActive = false;
+            // StopAsync finds the meeting still active and clears the flag itself at its end.
             if (_meetingSession != null)
                 await _meetingSession.StopAsync();
             _meetingSession = null;
@@ -504,6 +505,21 @@ public partial class App : Application
                 catch { }
             }
         });
+    }
+
+    /// <summary>
+    /// The payment page returns to privador://payment-success; Windows hands that URL to this exe
+    /// only while the scheme is registered, so it is written for the current user at every start.
+    /// </summary>
+    private static void RegisterUrlScheme()
+    {
+        var exe = Environment.ProcessPath;
+        if (exe is null) return;
+        using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Classes\privador");
+        key.SetValue("", "URL:PrivaDor");
+        key.SetValue("URL Protocol", "");
+        using var command = key.CreateSubKey(@"shell\open\command");
+        command.SetValue("", $"\"{exe}\" \"%1\"");
     }
 
     private async Task HandleUrlSchemeAsync(string urlString)

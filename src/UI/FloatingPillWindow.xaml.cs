@@ -174,7 +174,7 @@ public partial class FloatingPillWindow : Window
 
             MicButton.Visibility = Visibility.Visible;
             StopButton.Visibility = Visibility.Collapsed;
-            SetStreamText("", false);
+            SetStreamText(_state.ErrorMessage ?? "", _state.ErrorMessage != null);
 
             for (int i = 0; i < BarCount; i++)
             {
