@@ -118,7 +118,7 @@ public static class BackendRoutes
                 if (!state.PhoneCodes.TryGetValue(req.Phone, out var code) || code != req.Code)
                     return Results.BadRequest(new { error = "invalid_code" });
                 state.PhoneCodes.Remove(req.Phone);
-                var userId = "phone_" + Hash(req.Phone);
+                var userId = "phone_" + StubState.Hash(req.Phone);
                 var masked = req.Phone.Length > 7 ? req.Phone[..3] + "****" + req.Phone[^4..] : req.Phone;
                 return Results.Json(new { userId, phone = masked, plan = state.AccountFor(userId).Plan });
             }
@@ -232,7 +232,4 @@ public static class BackendRoutes
     }
 
     private static string Token() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
-
-    private static string Hash(string text) =>
-        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)))[..16].ToLowerInvariant();
 }

@@ -44,10 +44,13 @@ public class StubState
     /// <summary>One code per user, issued when first asked for.</summary>
     internal string ReferralCodeFor(string userId)
     {
-        var code = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(userId)))[..8];
+        var code = Hash(userId)[..8].ToUpperInvariant();
         ReferralOwners[code] = userId;
         return code;
     }
+
+    internal static string Hash(string text) =>
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)))[..16].ToLowerInvariant();
 
     internal static double FreeLimit(string mode) => mode switch
     {
