@@ -134,7 +134,12 @@ public partial class App : Application
         {
             // Only mode or recording changes redraw the icon; other state changes leave it alone.
             if (args.PropertyName is nameof(AppState.CurrentMode) or nameof(AppState.IsRecording))
+            {
+                // Each icon owns a native handle, so the one replaced is released.
+                var previous = _trayIcon.Icon;
                 _trayIcon.Icon = CreateTrayIcon();
+                previous?.Dispose();
+            }
         };
 
         // Show onboarding on first run
@@ -406,15 +411,15 @@ public partial class App : Application
         try
         {
             PrivaDorSoundPlayer.Shared.PlayStop();
-            // Duration and subtitles are copied before the meeting is stopped, since stopping may
-            // clear or change the live state.
+            // Duration is copied before the meeting is stopped, since stopping may change the live
+            // state; subtitles after, since stopping adds the last finals and buffered remainder.
             var duration = _state.MeetingDuration;
-            var subtitles = _state.MeetingSubtitles.ToList();
 
             // StopAsync finds the meeting still active and clears the flag itself at its end.
             if (_meetingSession != null)
                 await _meetingSession.StopAsync();
             _meetingSession = null;
+            var subtitles = _state.MeetingSubtitles.ToList();
 
             // Save listen transcript locally and upload to cloud
             if (_state.SaveListenRecords && subtitles.Count > 0)

@@ -65,7 +65,7 @@ public class AudioEngine : IDisposable
         // session's AGC/gate doesn't bring over stale values.
         _dsp.Reset();
 
-        var enumerator = new MMDeviceEnumerator();
+        using var enumerator = new MMDeviceEnumerator();
         var savedMic = PrivaDor.Utilities.AppSettings.Get("microphone", "");
         MMDevice? device = null;
 
@@ -81,6 +81,8 @@ public class AudioEngine : IDisposable
         device ??= enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
 
         _capture = new WasapiCapture(device);
+        // The capture keeps the audio client it took from the device, not the device itself.
+        device.Dispose();
         // The device's own format is read once here; OnDataAvailable converts from it on every
         // frame.
         _captureFormat = _capture.WaveFormat;
@@ -102,8 +104,8 @@ public class AudioEngine : IDisposable
     /// </summary>
     public void FlushBuffer()
     {
-        // Copied under the lock and written outside it, so the capture thread is never held up by
-        // channel writes.
+        // Written under the lock, so a frame captured meanwhile waits and follows the older
+        // buffered ones; the channel drops its oldest when full, so a write never blocks.
         byte[][] snapshot;
         lock (_bufferLock)
         {
@@ -112,10 +114,10 @@ public class AudioEngine : IDisposable
             // Once cleared, later frames go straight to the channel; as the snapshot is taken in
             // the same lock, no frame is lost or sent twice.
             _isBuffering = false;
-        }
-        foreach (var chunk in snapshot)
-        {
-            _channel?.Writer.TryWrite(chunk);
+            foreach (var chunk in snapshot)
+            {
+                _channel?.Writer.TryWrite(chunk);
+            }
         }
     }
 

@@ -212,10 +212,8 @@ public class MeetingSession
     {
         if (!_state.IsMeetingActive) return;
 
-        // Cancelling before FinalizeAndWaitAsync ends the receive loops, so results that arrive
-        // after the finalize are not read.
-        _cts?.Cancel();
-
+        // Read before the finalize wait, which the timer would otherwise count as usage.
+        var duration = _state.MeetingDuration;
         _micEngine.Stop();
         _systemCapture.Stop();
 
@@ -223,6 +221,8 @@ public class MeetingSession
         await _micSocket.FinalizeAndWaitAsync();
         await _sysSocket.FinalizeAndWaitAsync();
 
+        // Disconnect completes the result channels, so the receive loops read every final, the
+        // system loop shows its buffered remainder, and then they end.
         _micSocket.Disconnect();
         _sysSocket.Disconnect();
 
@@ -238,8 +238,10 @@ public class MeetingSession
         }
         catch { }
 
+        // Cancelled only once the results are read; this ends the duration timer.
+        _cts?.Cancel();
+
         // Report usage
-        var duration = _state.MeetingDuration;
         if (_state.UserId != null && duration.TotalSeconds > 0)
         {
             _ = Task.Run(async () =>

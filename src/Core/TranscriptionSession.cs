@@ -97,10 +97,11 @@ public class TranscriptionSession
         {
             if (_preheatTask != null)
             {
-                // A faulted preheat rethrows here and takes the catch path below. _preheatTask
-                // stays set in that case, so the next start awaits the same faulted task again.
-                apiKey = await _preheatTask;
+                // Cleared before awaiting, so a faulted preheat fails this start only and the next
+                // start fetches a fresh key.
+                var preheat = _preheatTask;
                 _preheatTask = null;
+                apiKey = await preheat;
             }
             else
             {
@@ -122,8 +123,10 @@ public class TranscriptionSession
 
         // WebSocket connect + authenticate
         var results = _webSocket.Connect(apiKey, Language.SystemLanguageHints, null);
-        // Buffered audio must not be flushed or streamed until the socket reports ready.
-        await _webSocket.WaitUntilReady();
+        // Buffered audio must not be flushed or streamed until the socket reports ready. A failed
+        // connection undoes the start as a failed key fetch does.
+        try { await _webSocket.WaitUntilReady(); }
+        catch { _state.IsRecording = false; _audioEngine.Stop(); _cts.Cancel(); throw; }
 
         // Flush buffered audio from mic capture that happened while connecting
         _audioEngine.FlushBuffer();

@@ -43,7 +43,7 @@ public class SonioxWebSocket
         return _results.Reader;
     }
 
-    /// <summary>Completes once the config is sent, or once the connection has failed.</summary>
+    /// <summary>Completes once the config is sent; fails with the error when the connection fails first.</summary>
     public Task WaitUntilReady() => _ready.Task;
 
     public void SendAudio(byte[] chunk) => _outgoing?.Writer.TryWrite((chunk, WebSocketMessageType.Binary));
@@ -85,6 +85,7 @@ public class SonioxWebSocket
         }
         catch (Exception ex)
         {
+            ready.TrySetException(ex);
             results.TryComplete(ex);
         }
         finally
@@ -142,15 +143,18 @@ public class SonioxWebSocket
         var answer = doc.RootElement.Deserialize<SonioxResponse>();
         var final = new StringBuilder();
         var partial = new StringBuilder();
+        var fin = false;
         foreach (var token in answer?.Tokens ?? [])
         {
             // Translations are not transcript, and <fin>/<end> are markers, not text.
             if (token.TranslationStatus == "translation" || token.Text == "<end>") continue;
-            if (token.Text == "<fin>") { _fin.TrySetResult(); continue; }
+            if (token.Text == "<fin>") { fin = true; continue; }
             (token.IsFinal ? final : partial).Append(token.Text);
         }
         if (final.Length > 0) results.TryWrite(new TranscriptionResult.Final(final.ToString()));
         if (partial.Length > 0) results.TryWrite(new TranscriptionResult.Partial(partial.ToString()));
+        // Only once the finals sent with it are in the channel, as the waiter disconnects next.
+        if (fin) _fin.TrySetResult();
     }
 
     private static TaskCompletionSource Completed()

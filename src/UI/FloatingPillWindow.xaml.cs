@@ -21,6 +21,7 @@ public partial class FloatingPillWindow : Window
     private readonly App _app;
     private readonly DispatcherTimer _timer;
     private readonly Rectangle[] _bars;
+    private readonly System.ComponentModel.PropertyChangedEventHandler _onStateChanged;
     private const int BarCount = 32;
 
     // Win32: prevent window from stealing focus (WS_EX_NOACTIVATE = 0x08000000)
@@ -83,7 +84,7 @@ public partial class FloatingPillWindow : Window
         _timer.Start();
 
         // React to state changes on dispatcher thread
-        _state.PropertyChanged += (_, args) =>
+        _onStateChanged = (_, args) =>
         {
             // PropertyChanged may fire off the UI thread; all element access is marshalled to the
             // dispatcher.
@@ -94,6 +95,7 @@ public partial class FloatingPillWindow : Window
                 UpdateUI();
             });
         };
+        _state.PropertyChanged += _onStateChanged;
     }
 
     // Ensure the pill never appears in alt-tab or takes keyboard focus
@@ -176,6 +178,8 @@ public partial class FloatingPillWindow : Window
             StopButton.Visibility = Visibility.Collapsed;
             SetStreamText(_state.ErrorMessage ?? "", _state.ErrorMessage != null);
 
+            // While a mode flash shows, its flattened bars in the mode color stay until it ends.
+            if (ModeFlashBorder.Visibility == Visibility.Visible) return;
             for (int i = 0; i < BarCount; i++)
             {
                 _bars[i].Height = 2;
@@ -239,7 +243,9 @@ public partial class FloatingPillWindow : Window
         {
             From = 0.92, To = 0.85,
             BeginTime = TimeSpan.FromSeconds(1),
-            Duration = TimeSpan.FromSeconds(1.5)
+            Duration = TimeSpan.FromSeconds(1.5),
+            // Released when done, so the opacity UpdateUI sets, such as recording's, shows again.
+            FillBehavior = FillBehavior.Stop
         };
         // Clear any previous bright animation so it doesn't win HoldEnd
         BeginAnimation(OpacityProperty, null);
@@ -289,8 +295,10 @@ public partial class FloatingPillWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
-        // The timer would otherwise keep ticking and holding this window after it closes.
+        // The timer and the state handler would otherwise keep running and holding this window
+        // after it closes.
         _timer.Stop();
+        _state.PropertyChanged -= _onStateChanged;
         base.OnClosed(e);
     }
 }

@@ -671,7 +671,8 @@ public partial class MenuPopupWindow : Window
     private void CopyReferralLink_Click(object s, MouseButtonEventArgs e)
     {
         var link = ReferralLinkText.Text;
-        if (!string.IsNullOrEmpty(link))
+        // While the feedback shows, the label is not the link and the link is already copied.
+        if (!string.IsNullOrEmpty(link) && link != I18n.T("menu.invite.copied"))
         {
             Clipboard.SetText(link);
             // Brief feedback: change text temporarily

@@ -74,6 +74,8 @@ public class SpeechSocketTests
             var results = socket.Connect("any", ["en"], null);
             var ready = socket.WaitUntilReady();
             Assert.Same(ready, await Task.WhenAny(ready, Task.Delay(10_000)));
+            // A recording start waits on this, so the failure must surface there too.
+            await Assert.ThrowsAnyAsync<Exception>(() => ready);
             await Assert.ThrowsAnyAsync<Exception>(async () => { await foreach (var _ in results.ReadAllAsync()) { } });
             await socket.FinalizeAndWaitAsync();
         }
