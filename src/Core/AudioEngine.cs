@@ -106,18 +106,16 @@ public class AudioEngine : IDisposable
     {
         // Written under the lock, so a frame captured meanwhile waits and follows the older
         // buffered ones; the channel drops its oldest when full, so a write never blocks.
-        byte[][] snapshot;
         lock (_bufferLock)
         {
-            snapshot = _audioBuffer.ToArray();
-            _audioBuffer.Clear();
-            // Once cleared, later frames go straight to the channel; as the snapshot is taken in
-            // the same lock, no frame is lost or sent twice.
-            _isBuffering = false;
-            foreach (var chunk in snapshot)
+            foreach (var chunk in _audioBuffer)
             {
                 _channel?.Writer.TryWrite(chunk);
             }
+            _audioBuffer.Clear();
+            // Once cleared, later frames go straight to the channel; as this happens in the same
+            // lock, no frame is lost or sent twice.
+            _isBuffering = false;
         }
     }
 
