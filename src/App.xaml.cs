@@ -178,7 +178,7 @@ public partial class App : Application
                             {
                                 _hotkeyManager.SwitchHotkey("Ctrl+`");
                                 _pill?.SetHotkeyName("Ctrl+`");
-                                AppLog($"Switched to Alt+Q after conflict");
+                                AppLog("Switched to Ctrl+` after conflict");
                                 return;
                             }
                             // If still Win+Ctrl, retry

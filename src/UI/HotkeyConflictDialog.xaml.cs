@@ -14,7 +14,7 @@ public partial class HotkeyConflictDialog : Window
         InitializeComponent();
     }
 
-    private void UseAltQ_Click(object sender, RoutedEventArgs e)
+    private void UseCtrlBacktick_Click(object sender, RoutedEventArgs e)
     {
         ChosenHotkey = "Ctrl+`";
         // Setting DialogResult already closes a dialog shown with ShowDialog.
