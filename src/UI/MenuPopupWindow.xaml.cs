@@ -676,12 +676,11 @@ public partial class MenuPopupWindow : Window
         {
             Clipboard.SetText(link);
             // Brief feedback: change text temporarily
-            var original = ReferralLinkText.Text;
             ReferralLinkText.Text = I18n.T("menu.invite.copied");
             Task.Run(async () =>
             {
                 await Task.Delay(1500);
-                Dispatcher.Invoke(() => ReferralLinkText.Text = original);
+                Dispatcher.Invoke(() => ReferralLinkText.Text = link);
             });
         }
     }
