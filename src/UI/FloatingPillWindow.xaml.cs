@@ -61,7 +61,7 @@ public partial class FloatingPillWindow : Window
         double barWidth = 3, barGap = 1.5;
         double totalWidth = BarCount * (barWidth + barGap);
         // 32 bars of 4.5 px pitch span 144 px, so startX is (220 - 144) / 2 = 38.
-        double startX = (220 - totalWidth) / 2; // center within Canvas width 220
+        double startX = (WaveCanvas.Width - totalWidth) / 2; // center within the canvas
         for (int i = 0; i < BarCount; i++)
         {
             _bars[i] = new Rectangle
@@ -166,7 +166,7 @@ public partial class FloatingPillWindow : Window
                 double barHeight = amp < 0.01 ? 2 : Math.Clamp(amp * weight * jitter * 50, 2, 26);
                 _bars[i].Height = barHeight;
                 // Centers each bar vertically in the 28 px canvas.
-                Canvas.SetTop(_bars[i], (28 - barHeight) / 2);
+                Canvas.SetTop(_bars[i], (WaveCanvas.Height - barHeight) / 2);
                 _bars[i].Fill = new SolidColorBrush(Color.FromArgb(0xCC, modeColor.R, modeColor.G, modeColor.B));
             }
         }

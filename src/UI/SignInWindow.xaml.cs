@@ -130,7 +130,7 @@ public partial class SignInWindow : Window
             CodeInput.Focus();
 
             _countdown = 60;
-            SendCodeLabel.Text = "60s";
+            SendCodeLabel.Text = $"{_countdown}s";
             // A new timer is created on every successful send. Any earlier timer has already
             // stopped, because the button stays disabled until its countdown ends.
             _countdownTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
